@@ -29,12 +29,12 @@ namespace Updater
                         return relativePath.Substring(1, relativePath.Length - 1);
                     }));
             }
-            var xmlPath = $"{serverPath}\\{"UpdateList.xml"}";
+            var xmlPath = Path.Combine(serverPath, "UpdateList.xml");
 
             var xmldoc = new XmlDocument();
             xmldoc.Load(xmlPath);
 
-            var backDir = Directory.CreateDirectory($"{serverPath}\\{DateTime.Now.ToString("yyMMddHHmmss")}");
+            var backDir = Directory.CreateDirectory(Path.Combine(serverPath, DateTime.Now.ToString("yyMMddHHmmss")));
             Console.WriteLine("创建备份根文件夹{0}", backDir);
 
             var changed = 0;
@@ -59,7 +59,7 @@ namespace Updater
                                     Console.WriteLine("创建备份文件夹{0}", backDirectory.Parent.FullName);
                                 }
 
-                            var backFilePath = $"{serverPath}\\{filePath}";
+                            var backFilePath = Path.Combine(serverPath, filePath);
                             File.Copy(backFilePath, backPath, true);
                             Console.WriteLine("备份文件");
                             Console.WriteLine(backFilePath);
@@ -111,8 +111,9 @@ namespace Updater
 
                 try
                 {
-                    var copyPath = $"{fromPath}\\{filePath}";
-                    var backFilePath = $"{serverPath}\\{filePath}";
+                    var copyPath = Path.Combine(fromPath, filePath);
+                    var backFilePath = Path.Combine(serverPath, filePath);
+                    Directory.CreateDirectory(Path.GetDirectoryName(backFilePath));
                     File.Copy(copyPath, backFilePath, true);
                     Console.WriteLine("覆盖文件");
                     Console.WriteLine(copyPath);
