@@ -59,10 +59,10 @@ namespace Updater
                                     Console.WriteLine("创建备份文件夹{0}", backDirectory.Parent.FullName);
                                 }
 
-                            var backFilePath = Path.Combine(serverPath, filePath);
-                            File.Copy(backFilePath, backPath, true);
+                            var serverFilePath = Path.Combine(serverPath, filePath);
+                            File.Copy(serverFilePath, backPath, true);
                             Console.WriteLine("备份文件");
-                            Console.WriteLine(backFilePath);
+                            Console.WriteLine(serverFilePath);
                             Console.WriteLine("↓");
                             Console.WriteLine(backPath);
                         }
@@ -112,13 +112,13 @@ namespace Updater
                 try
                 {
                     var copyPath = Path.Combine(fromPath, filePath);
-                    var backFilePath = Path.Combine(serverPath, filePath);
-                    Directory.CreateDirectory(Path.GetDirectoryName(backFilePath));
-                    File.Copy(copyPath, backFilePath, true);
+                    var serverFilePath = Path.Combine(serverPath, filePath);
+                    Directory.CreateDirectory(Path.GetDirectoryName(serverFilePath));
+                    File.Copy(copyPath, serverFilePath, true);
                     Console.WriteLine("覆盖文件");
                     Console.WriteLine(copyPath);
                     Console.WriteLine("↓");
-                    Console.WriteLine(backFilePath);
+                    Console.WriteLine(serverFilePath);
                 }
                 catch (Exception ex)
                 {
