@@ -19,10 +19,10 @@ namespace Updater
             var filePaths = new List<string>();
             if (fromPath != null)
             {
-                var realPath = new List<string>();
-                DirSearch(fromPath, ref realPath);
+                var fullPaths = new List<string>();
+                DirSearch(fromPath, ref fullPaths);
 
-                filePaths.AddRange(realPath
+                filePaths.AddRange(fullPaths
                     .Select(filePath =>
                     {
                         var relativePath = filePath.Replace(fromPath, string.Empty);
